@@ -129,7 +129,9 @@ namespace TrapService.Tests
             Assert.True(Eventually(delegate ()
             {
                 data = new DataSet();
-                data.ReadXml(Path.Combine(Root, "NetworkInfoServer.xml"), XmlReadMode.ReadSchema);
+                // Shared for writing too, so that the store can save meanwhile.
+                using (FileStream file = new FileStream(Path.Combine(Root, "NetworkInfoServer.xml"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    data.ReadXml(file, XmlReadMode.ReadSchema);
                 return true;
             }));
             return data.Tables[table].Rows.Cast<DataRow>().FirstOrDefault(row => key == row[0] as string);
