@@ -78,11 +78,14 @@ namespace TrapService.Tests
         public void Dispose()
         {
             global::Host.Host.Stop(ServiceName);
-            if (queue != null)
-            {
-                queue.Kill();
-                queue.WaitForExit();
-            }
+            if (queue != null && !queue.HasExited)
+                StopQueue();
+        }
+
+        public void StopQueue()
+        {
+            queue.Kill();
+            queue.WaitForExit();
         }
 
         /// <summary>
