@@ -68,12 +68,11 @@ namespace Host
 
         /// <summary>
         /// Loads the service assembly and runs its Main; the services that it hands to
-        /// ServiceBase.Run are started and returned.
+        /// ServiceBase.Run are started.
         /// </summary>
-        public static ServiceBase[] Start(string assemblyPath)
+        public static void Start(string assemblyPath)
         {
             Install();
-            ServiceBase[] started = null;
             Action<ServiceBase[]> run = delegate (ServiceBase[] services)
             {
                 foreach (ServiceBase service in services)
@@ -84,13 +83,11 @@ namespace Host
                         running.Add(service);
                     }
                 }
-                started = services;
             };
             FieldInfo runService = typeof(ServiceBase).GetField("RunService", BindingFlags.Static | BindingFlags.NonPublic);
             runService.SetValue(null, Delegate.CreateDelegate(runService.FieldType, run.Target, run.Method));
             MethodInfo main = Assembly.LoadFrom(assemblyPath).EntryPoint;
             main.Invoke(null, main.GetParameters().Length == 0 ? null : new object[] { new string[0] });
-            return started;
         }
 
         /// <summary>
