@@ -17,7 +17,6 @@ namespace TrapService.Tests
             using (Device device = new Device("DEV1", "CORE1"))
             {
                 device.Send("EVENT+", "SS_DISCOVER");
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
                 Assert.Equal("OK", request("WRITE", "", "", "Discover"));
 
                 // Before the discovery that follows the start 15 s on.
@@ -33,9 +32,7 @@ namespace TrapService.Tests
             using (Run run = new Run())
             using (Device device = new Device("DEV1", "CORE1"))
             {
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
-                device.Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset("DEV1", "CORE1"));
-                Assert.True(Run.Connected("DEV1CORE1"));
+                device.Report("DEV1", "CORE1");
 
                 Assert.Equal("OK", request("WRITE", "DEV1CORE1", "", "Refresh"));
                 string[] message = device.Receive();
@@ -51,9 +48,7 @@ namespace TrapService.Tests
             using (Run run = new Run())
             using (Device device = new Device("DEV1", "CORE1"))
             {
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
-                device.Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset("DEV1", "CORE1"));
-                Assert.True(Run.Connected("DEV1CORE1"));
+                device.Report("DEV1", "CORE1");
 
                 Assert.Equal("OK", request("WRITE", "DEV1CORE1", "", "<Subsystem Name=\"A\"/>"));
                 string[] message = device.Receive();
@@ -69,7 +64,6 @@ namespace TrapService.Tests
         {
             using (Run run = new Run())
             {
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
                 Assert.Equal("OK", request("WRITE", "NOSUCHCORE9", "", "<Subsystem/>"));
                 Assert.True(run.Logged("Cannot send <<Subsystem/>> because the destination client name could not be determined from NOSUCHCORE9"));
 
@@ -87,7 +81,6 @@ namespace TrapService.Tests
         {
             using (Run run = new Run())
             {
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
                 Assert.Equal("OK", request("LOG", "73", "1001", "copyFiles", "42", "5", "a,b", "c"));
                 Assert.True(run.QueuePrinted("logger: severity 73, message 1001, copyFiles line 42, return code 5, arguments [a,b], indexes [c] from SS_CONSOLE"));
             }

@@ -17,7 +17,6 @@ namespace TrapService.Tests
         {
             using (Run run = new Run())
             {
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
                 // Mono saves the start's writes to the flags some seconds later; watchers of earlier
                 // runs wake on that save and end.
                 Thread.Sleep(4000);

@@ -15,7 +15,6 @@ namespace TrapService.Tests
             using (Run run = new Run())
             using (Device device = new Device("DEV1", "CORE1"))
             {
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
                 Assert.Equal("0", device.Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset("DEV1", "CORE1")));
 
                 Assert.True(Run.Connected("DEV1CORE1"));
@@ -34,7 +33,6 @@ namespace TrapService.Tests
             using (Device console = new Device("SS_CONSOLE", "CORE2"))
             using (Device configlet = new Device("SsConfiglet", "CORE2"))
             {
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
                 device.Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset("DEV1", "CORE1", "IqCoreName"));
                 device.Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset("DEV2", "CORE1", "Model"));
                 console.Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset("DEV3", "CORE2"));
@@ -55,7 +53,6 @@ namespace TrapService.Tests
             using (Run run = new Run())
             using (Device licenceServer = new Device("SS_LIC_MNGR", "LOCALHOST"))
             {
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
                 licenceServer.Send("NOTIFY", "SS_ASSET_GROUP", licences("Tools", "Active", "5", "Users", "Active", "3"));
                 Assert.True(Run.Eventually(() => Run.Stored("Licenses", "Users") != null));
                 Assert.Equal(new object[] { "Active", 5, 4, false, 3 },
@@ -73,7 +70,6 @@ namespace TrapService.Tests
             using (Run run = new Run())
             using (Device licenceServer = new Device("SS_LIC_MNGR", "LOCALHOST"))
             {
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
                 licenceServer.Send("NOTIFY", "SS_ASSET_GROUP", licences("Expired", "EXPIRED", "1", "Expires", "Expires in 30 days", "1",
                     "Other", "Perpetual", "1", "Bad", "Active", "many", "Last", "active", "1"));
                 Assert.True(Run.Eventually(() => Run.Stored("Licenses", "Last") != null));
@@ -92,10 +88,8 @@ namespace TrapService.Tests
             using (Device device1 = new Device("DEV1", "CORE1"))
             using (Device device2 = new Device("DEV2", "CORE1"))
             {
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
-                device1.Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset("DEV1", "CORE1"));
-                device2.Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset("DEV2", "CORE1"));
-                Assert.True(Run.Connected("DEV1CORE1") && Run.Connected("DEV2CORE1"));
+                device1.Report("DEV1", "CORE1");
+                device2.Report("DEV2", "CORE1");
 
                 device1.Dispose();
                 Assert.True(Run.Connected("DEV1CORE1", false));
@@ -110,9 +104,7 @@ namespace TrapService.Tests
             using (Device device = new Device("DEV1", "CORE1"))
             {
                 Assert.True(run.Logged("IQE_CORE_NAME event received.  New core name: " + Run.MasterCore));
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
-                device.Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset("DEV1", "CORE1"));
-                Assert.True(Run.Connected("DEV1CORE1"));
+                device.Report("DEV1", "CORE1");
 
                 device.Send("SET", "IQE_DISCONNECT", "0,CORE1," + Run.MasterCore + ",S");
                 Assert.True(Run.Connected("DEV1CORE1", false));
@@ -125,10 +117,8 @@ namespace TrapService.Tests
             using (Run run = new Run())
             using (Device device = new Device("DEV1", "CORE1"))
             {
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
-                device.Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset("DEV1", "CORE1"));
-                device.Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset("DEV2", "CORE2"));
-                Assert.True(Run.Connected("DEV1CORE1") && Run.Connected("DEV2CORE2"));
+                device.Report("DEV1", "CORE1");
+                device.Report("DEV2", "CORE2");
 
                 device.Send("SET", "IQE_DISCONNECT", "0,*DEV1,CORE1,D");
                 device.Send("SET", "IQE_DISCONNECT", "x,DEV1,CORE1,D");

@@ -73,6 +73,9 @@ namespace TrapService.Tests
                 Assert.True(QueuePrinted("IQueue listening"));
             }
             global::Host.Host.Start(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TrapService.exe"));
+            // Connected and registered: the last step of the connection.
+            if (withQueue)
+                Assert.True(Logged("Successfully registered to group: SS_ASSET_GROUP"));
         }
 
         public void Dispose()
@@ -207,6 +210,15 @@ namespace TrapService.Tests
                     return frame[1];
                 messages.Enqueue(frame);
             }
+        }
+
+        /// <summary>
+        /// Sends the device's asset message; the store has it connected then.
+        /// </summary>
+        public void Report(string queueName, string coreName)
+        {
+            Assert.Equal("0", Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset(queueName, coreName)));
+            Assert.True(Run.Connected(queueName + coreName));
         }
 
         /// <summary>

@@ -34,9 +34,7 @@ namespace TrapService.Tests
             using (Run run = new Run())
             using (Device device = new Device("DEV1", "CORE1"))
             {
-                Assert.True(run.Logged("Successfully registered to group: SS_ASSET_GROUP"));
-                Assert.Equal("0", device.Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset("DEV1", "CORE1")));
-                Assert.True(Run.Connected("DEV1CORE1"));
+                device.Report("DEV1", "CORE1");
 
                 global::Host.Host.Stop(Run.ServiceName);
                 Assert.True(Run.Connected("DEV1CORE1", false));
