@@ -71,7 +71,7 @@ namespace TrapService.Tests
                 Assert.True(Run.Eventually(delegate ()
                 {
                     request("WRITE", "NOSUCHCORE9", "", "<Subsystem/>");
-                    return run.Logged("Cannot process writeToIqueue, becaues we are not connected to IQueue");
+                    return run.Logged("Cannot process writeToIqueue, becaues we are not connected to IQueue", 1);
                 }));
             }
         }

@@ -92,12 +92,12 @@ namespace TrapService.Tests
         }
 
         /// <summary>
-        /// Whether an event log entry of this run holds the text, within ten seconds.
+        /// Whether an event log entry of this run holds the text, within the given seconds.
         /// </summary>
-        public bool Logged(string text)
+        public bool Logged(string text, int seconds = 10)
         {
             return Eventually(() => entryNumbers().Where(n => n > firstEntry)
-                .Any(n => File.ReadAllText(Path.Combine(eventLog, n + ".log")).Contains(text)));
+                .Any(n => File.ReadAllText(Path.Combine(eventLog, n + ".log")).Contains(text)), seconds);
         }
 
         public bool QueuePrinted(string text)
@@ -135,9 +135,7 @@ namespace TrapService.Tests
             Assert.True(Eventually(delegate ()
             {
                 data = new DataSet();
-                // Shared for writing too, so that the store can save meanwhile.
-                using (FileStream file = new FileStream(Path.Combine(Root, "NetworkInfoServer.xml"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                    data.ReadXml(file, XmlReadMode.ReadSchema);
+                data.ReadXml(Path.Combine(Root, "NetworkInfoServer.xml"), XmlReadMode.ReadSchema);
                 return true;
             }));
             return data.Tables[table].Rows.Cast<DataRow>().FirstOrDefault(row => key == row[0] as string);

@@ -41,6 +41,7 @@ namespace TrapService.Tests
                 Assert.True(run.Logged("Successfully unregistered for IQE_CORE_NAME event"));
                 Assert.True(run.Logged("Successfully deregistered to group: SS_ASSET_GROUP"));
                 Assert.True(run.Logged("Disconnected from IQueue succesfully."));
+                Assert.True(run.QueuePrinted("disconnected: SS_CONSOLE"));
                 Assert.Equal("2", device.Send("ACTION", Run.MasterCore, "Notify", "SS_CONSOLE", "<Subsystem/>"));
             }
         }

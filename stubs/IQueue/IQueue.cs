@@ -51,9 +51,7 @@ namespace IQueue
             try
             {
                 StreamReader reader = new StreamReader(tcp.GetStream(), new UTF8Encoding(false));
-                StreamWriter writer = new StreamWriter(tcp.GetStream(), new UTF8Encoding(false));
-                writer.NewLine = "\n";
-                writer.AutoFlush = true;
+                StreamWriter writer = Frames.Writer(tcp.GetStream());
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {

@@ -13,7 +13,8 @@ namespace IntermecNetworkInfoServer
         private static readonly object gate = new object();
 
         /// <summary>
-        /// Runs the change on the stored tables under the store's lock, then saves them.
+        /// Runs the change on the stored tables under the store's lock, then saves them. The save
+        /// replaces the file whole, so that a reader never sees it half written.
         /// </summary>
         public static void Change(Action<DataSet> change)
         {
@@ -21,7 +22,12 @@ namespace IntermecNetworkInfoServer
             {
                 DataSet data = load();
                 change(data);
-                data.WriteXml(file(), XmlWriteMode.WriteSchema);
+                string saved = file(), written = saved + ".new";
+                data.WriteXml(written, XmlWriteMode.WriteSchema);
+                if (File.Exists(saved))
+                    File.Replace(written, saved, null);
+                else
+                    File.Move(written, saved);
             }
         }
 

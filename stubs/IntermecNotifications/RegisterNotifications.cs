@@ -95,9 +95,7 @@ namespace IntermecNotifications
             using (TcpClient tcp = (TcpClient)connection)
             {
                 StreamReader reader = new StreamReader(tcp.GetStream(), new UTF8Encoding(false));
-                StreamWriter writer = new StreamWriter(tcp.GetStream(), new UTF8Encoding(false));
-                writer.NewLine = "\n";
-                writer.AutoFlush = true;
+                StreamWriter writer = Frames.Writer(tcp.GetStream());
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {

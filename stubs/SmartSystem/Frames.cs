@@ -2,12 +2,24 @@
 // stand-in and the notifications stand-in exchange. One line a frame, fields split by TAB; inside a
 // field a backslash, TAB, CR and LF are written \\ \t \r \n.
 using System;
+using System.IO;
 using System.Text;
 
 namespace Intermec.DeviceManagement.SmartSystem
 {
     internal static class Frames
     {
+        /// <summary>
+        /// A writer of frames to the connection, each flushed as it is written.
+        /// </summary>
+        public static StreamWriter Writer(Stream connection)
+        {
+            StreamWriter writer = new StreamWriter(connection, new UTF8Encoding(false));
+            writer.NewLine = "\n";
+            writer.AutoFlush = true;
+            return writer;
+        }
+
         public static string Join(params string[] fields)
         {
             string[] escaped = new string[fields.Length];

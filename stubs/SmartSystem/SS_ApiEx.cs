@@ -87,9 +87,7 @@ namespace Intermec.DeviceManagement.SmartSystem
                     return NOT_CONNECTED;
                 }
                 connection = tcp;
-                writer = new StreamWriter(tcp.GetStream(), new UTF8Encoding(false));
-                writer.NewLine = "\n";
-                writer.AutoFlush = true;
+                writer = Frames.Writer(tcp.GetStream());
                 answers = new BlockingCollection<string>();
                 BlockingCollection<string> ownAnswers = answers;
                 StreamReader reader = new StreamReader(tcp.GetStream(), new UTF8Encoding(false));
