@@ -15,9 +15,7 @@ namespace TrapService.Tests
             using (Run run = new Run())
             using (Device device = new Device("DEV1", "CORE1"))
             {
-                Assert.Equal("0", device.Send("NOTIFY", "SS_ASSET_GROUP", Run.Asset("DEV1", "CORE1")));
-
-                Assert.True(Run.Connected("DEV1CORE1"));
+                device.Report("DEV1", "CORE1");
                 var row = Run.Stored("Devices", "DEV1CORE1");
                 Assert.Equal(new object[] { "Printer", "PX", "PX4i", "HW1", "UID-DEV1", 1, "127.0.0.1", "DEV1", "CORE1" },
                     new[] { "Type", "Family", "Model", "HardwareConfiguration", "UniqueId", "State", "IPAddress", "QueueName", "CoreName" }

@@ -33,7 +33,12 @@ namespace Host
             Thread stopper = new Thread(delegate ()
             {
                 UnixSignal.WaitAny(signals);
-                foreach (ServiceBase service in running.ToArray())
+                ServiceBase[] services;
+                lock (running)
+                {
+                    services = running.ToArray();
+                }
+                foreach (ServiceBase service in services)
                     Stop(service.ServiceName);
             });
             stopper.IsBackground = true;
