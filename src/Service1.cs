@@ -343,6 +343,7 @@ namespace TrapService
 
         private static void callbackWrite(IAsyncResult iar)
         {
+            ((DelegateWriteToIqueue)iar.AsyncState).EndInvoke(iar);
         }
 
         #endregion
@@ -354,7 +355,7 @@ namespace TrapService
         /// </summary>
         private void openConnectionToIQueue()
         {
-            UInt32 err = 0;
+            UInt32 err = 999;
 
             try
             {                
@@ -1064,6 +1065,7 @@ namespace TrapService
                     }
                     else
                         registryKey.SetValue(REGISTRY_VALUE_NEW_DIAGNOSTIC, STRING_ZERO);
+                    registryKey.Close();
                 }
                 else // reg entries fof installations not in registry (first time a ssapi install or service must have occured), create initial entries
                 {
@@ -1091,13 +1093,14 @@ namespace TrapService
                 {
                     // CreateSubKey returns the key, but it is reopened writable on the next line
                     // so both branches use the same kind of handle.
-                    Registry.LocalMachine.CreateSubKey(REGISTRY_KEY_NEW_INSTALLS);
+                    Registry.LocalMachine.CreateSubKey(REGISTRY_KEY_NEW_INSTALLS).Close();
                     registryKey = Registry.LocalMachine.OpenSubKey(REGISTRY_KEY_NEW_INSTALLS, true);
                 }
                 registryKey.SetValue(REGISTRY_VALUE_NEW_COMPONENT_INFO, STRING_ZERO);
                 registryKey.SetValue(REGISTRY_VALUE_NEW_DATA_FILE, STRING_ZERO);
                 registryKey.SetValue(REGISTRY_VALUE_NEW_TOOL, STRING_ZERO);
                 registryKey.SetValue(REGISTRY_VALUE_NEW_DIAGNOSTIC, STRING_ZERO);
+                registryKey.Close();
             }
             catch (System.Exception e)
             {

@@ -17,21 +17,28 @@ namespace TrapService.Tests
         {
             using (Run run = new Run())
             {
-                // Mono saves the start's writes to the flags some seconds later; watchers of earlier
-                // runs wake on that save and end.
+                // Watchers of earlier runs wake on the start's save of the flags and end.
                 Thread.Sleep(4000);
                 RegistryKey newInstalls = Registry.LocalMachine.OpenSubKey(NEW_INSTALLS, true);
                 newInstalls.SetValue("NewComponentInfoFile", "1");
                 newInstalls.SetValue("NewDiagnostic", "yes");
 
                 Assert.True(run.Logged("Diagnostic installed or uninstalled."));
-                Assert.True(Run.Eventually(() => "0" == (string)newInstalls.GetValue("NewDiagnostic")));
+                Assert.True(Run.Eventually(() => "0" == (string)flag("NewDiagnostic")));
                 Thread.Sleep(4000);
                 Assert.Equal(new object[] { 2, 1, 1, 2, "0", "0" }, new object[] {
                     Run.Stored("Inventories", "KnownDevices")["Count"], Run.Stored("Inventories", "KnownTools")["Count"],
                     Run.Stored("Inventories", "KnownDragItems")["Count"], Run.Stored("Inventories", "KnownDiagnostics")["Count"],
-                    newInstalls.GetValue("NewComponentInfoFile"), newInstalls.GetValue("NewDiagnostic") });
+                    flag("NewComponentInfoFile"), flag("NewDiagnostic") });
             }
+        }
+
+        // A flag as the service left it, through a read-only key of its own: when the service
+        // closes its writable key, Mono drops the test's equal one with it.
+        private static object flag(string name)
+        {
+            using (RegistryKey newInstalls = Registry.LocalMachine.OpenSubKey(NEW_INSTALLS))
+                return newInstalls.GetValue(name);
         }
 
         [Fact]
