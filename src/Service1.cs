@@ -234,21 +234,21 @@ namespace TrapService
         protected override void OnStart(string[] args)
         {
             // create and initialize the asynchronous delegate object 
-            StartupTasksDelegate deleg1 = new StartupTasksDelegate(this.kickoffStartupTasks);
+            StartupTasksDelegate startupTasks = new StartupTasksDelegate(this.kickoffStartupTasks);
 
             writeEntryToLog("Intermec SmartSystems Trap Service starting up", EventLogEntryType.Information);
 
             // Tell the ThreadPool to execute the delegate
-            deleg1.BeginInvoke(new AsyncCallback(connCallback), deleg1);
+            startupTasks.BeginInvoke(new AsyncCallback(connCallback), startupTasks);
 
             // Check for new installs when the service starts.
             initializeNewInstallsRegistryValues();
 
             // Watch for registry changes made by the Intermec Installation service
-            DelegateWatchRegistry operationDeadLock = new DelegateWatchRegistry(this.watchRegistry);
+            DelegateWatchRegistry registryWatchOperation = new DelegateWatchRegistry(this.watchRegistry);
             // The watcher loop runs on its own pool thread for the life of the service. It only
             // checks stopReadThread after a registry change wakes it.
-            operationDeadLock.BeginInvoke(new AsyncCallback(callbackRead), null);
+            registryWatchOperation.BeginInvoke(new AsyncCallback(callbackRead), null);
         }
 
         /// <summary>
@@ -329,10 +329,10 @@ namespace TrapService
             // This method gets called after the operation is complete!  
             // the following line extracts the object that was initially passed 
             // to the ThreadPool that originally started the operation. 
-            StartupTasksDelegate deleg2 = (StartupTasksDelegate)ar.AsyncState;
+            StartupTasksDelegate startupTasks = (StartupTasksDelegate)ar.AsyncState;
 
             // This method (optional) is used to get the results of your method.  
-            deleg2.EndInvoke(ar);
+            startupTasks.EndInvoke(ar);
 
             writeEntryToLog("Reached connCallback", EventLogEntryType.Information);
         }
@@ -409,9 +409,9 @@ namespace TrapService
                     byte[] key = System.Text.Encoding.UTF8.GetBytes("<SSAPI_INIT_KEY>");
                     ssApi.Init(key);
                 }
-                catch (Exception exc1) // cs_ssapi does not yet expose an overload without a key - (an error is normal if the key does not match)
+                catch (Exception exp) // cs_ssapi does not yet expose an overload without a key - (an error is normal if the key does not match)
                 {
-                    writeEntryToLog("Exception initializing key for ssapi.\n" + exc1, EventLogEntryType.Error);
+                    writeEntryToLog("Exception initializing key for ssapi.\n" + exp, EventLogEntryType.Error);
                 }
                 // Must be set before Connect so connection attempts are logged at this level.
                 ssApi.DebugLevel = debugLevel;
@@ -547,23 +547,23 @@ namespace TrapService
             {
                 if (action == "Notify")
                 {
-                    SmartSystemXmlTool.Parser p = new SmartSystemXmlTool.Parser(eventData);
+                    SmartSystemXmlTool.Parser parser = new SmartSystemXmlTool.Parser(eventData);
                     // A message with an Event group carries a queue event such as IQE_CORE_NAME or
                     // IQE_DISCONNECT. Anything else is treated as an asset report.
-                    string aXml = "/descendant::Group[@Name='Event']";
-                    XmlNode aNode = p.findNode(aXml);
+                    string xpath = "/descendant::Group[@Name='Event']";
+                    XmlNode node = parser.findNode(xpath);
 
-                    if (aNode != null) // Event Group starts with "/Subsystem/Group[@Name='Event']/"
+                    if (node != null) // Event Group starts with "/Subsystem/Group[@Name='Event']/"
                     {
                         // Only the first Field in the document is used. Its Name attribute is the
                         // event name and its inner XML is the event string.
-                        aXml = "/descendant::Field";
-                        aNode = p.findNode(aXml);
-                        if (aNode != null)
+                        xpath = "/descendant::Field";
+                        node = parser.findNode(xpath);
+                        if (node != null)
                         {
                             string strEventString;
-                            strEventString = aNode.InnerXml;
-                            string strEventName = aNode.Attributes["Name"].Value.ToString();
+                            strEventString = node.InnerXml;
+                            string strEventName = node.Attributes["Name"].Value.ToString();
                             // An empty event string is dropped without logging.
                             if (strEventString != null && strEventString != String.Empty)
                                 processEventString(strEventName, strEventString);
@@ -633,10 +633,10 @@ namespace TrapService
                     // field skips the event without logging.
                     if (index > 0)
                     {                       
-                        String ipAddress = eventString.Substring(0, index).Trim();
+                        String firstField = eventString.Substring(0, index).Trim();
                         // A first field that is not an integer throws here, and the outer catch
                         // drops the whole event with an error log.
-                        Int32 maskSize = Convert.ToInt32(ipAddress);
+                        Convert.ToInt32(firstField);
 
                         // Parse asset message - will not have this format
                         String remainder = eventString.Substring(index + 1);
@@ -812,9 +812,9 @@ namespace TrapService
                 // then called through COM.
                 getNotificationsRegistratorObject().RegisterForIQueueRequests(this);
             }
-            catch (System.Exception exception1)
+            catch (System.Exception exp)
             {
-                writeEntryToLog("Error registering for IQueue request notifications: " + exception1 + " " + exception1.Message, EventLogEntryType.Error);
+                writeEntryToLog("Error registering for IQueue request notifications: " + exp + " " + exp.Message, EventLogEntryType.Error);
             }
         }
         /// <summary>
@@ -829,9 +829,9 @@ namespace TrapService
                 {
                     getNotificationsRegistratorObject().UnRegisterForIQueueRequests(this);
                 }
-                catch (System.Exception exception1)
+                catch (System.Exception exp)
                 {
-                    writeEntryToLog("Error deregistering for IQueue request notifications: " + exception1 + " " + exception1.Message, EventLogEntryType.Error);
+                    writeEntryToLog("Error deregistering for IQueue request notifications: " + exp + " " + exp.Message, EventLogEntryType.Error);
                 }
                 finally
                 {
@@ -877,9 +877,9 @@ namespace TrapService
                     clientName = objNetworkDevice.GetClientNameFromQueueName(concatenatedQueueName);
                     coreName = objNetworkDevice.GetCoreNameFromQueueName(concatenatedQueueName);
                 }
-                catch (System.Exception exception1)
+                catch (System.Exception exp)
                 {
-                    writeEntryToLog("Error parsing destination client name and core name from: " + concatenatedQueueName + "\n" + exception1 + "\n" + exception1.Message, EventLogEntryType.Error);
+                    writeEntryToLog("Error parsing destination client name and core name from: " + concatenatedQueueName + "\n" + exp + "\n" + exp.Message, EventLogEntryType.Error);
                     // Returning inside try still runs the finally, so the COM object is disposed
                     // on this path too.
                     return;
@@ -922,9 +922,9 @@ namespace TrapService
                     writeEntryToLog("Failed to send message to " + coreName + clientName + "\nReturn code: " + error + "\nMessage: " + message, EventLogEntryType.Error);
                 }
             }
-            catch (System.Exception exception1)
+            catch (System.Exception exp)
             {
-                writeEntryToLog("TrapService exception writing to IQueue " + exception1, EventLogEntryType.Warning);
+                writeEntryToLog("TrapService exception writing to IQueue " + exp, EventLogEntryType.Warning);
                 return;
             }
         }
@@ -951,9 +951,9 @@ namespace TrapService
                     clientName = objNetworkDevice.GetClientNameFromQueueName(concatenatedQueueName);
                     coreName = objNetworkDevice.GetCoreNameFromQueueName(concatenatedQueueName);
                 }
-                catch (System.Exception exception1)
+                catch (System.Exception exp)
                 {
-                    writeEntryToLog("Error parsing destination client name and core name from: " + concatenatedQueueName + "\n" + exception1 + "\n" + exception1.Message, EventLogEntryType.Error);
+                    writeEntryToLog("Error parsing destination client name and core name from: " + concatenatedQueueName + "\n" + exp + "\n" + exp.Message, EventLogEntryType.Error);
                     return;
                 }
                 finally
@@ -978,9 +978,9 @@ namespace TrapService
                     return;
                 }
             }
-            catch (System.Exception exception1)
+            catch (System.Exception exp)
             {
-                writeEntryToLog("TrapService exception writing to IQueue " + exception1, EventLogEntryType.Warning);
+                writeEntryToLog("TrapService exception writing to IQueue " + exp, EventLogEntryType.Warning);
                 return;
             }
         }
@@ -1508,10 +1508,10 @@ namespace TrapService
 
                 ssApi.LogEvent(severity, messageNumber, functionName, lineNumber, systemReturnCode, optArgArray, indArray);
             }
-            catch (Exception exception1)
+            catch (Exception exp)
             {
                 // Log error, do no send log since you may get an exception.
-                writeEntryToLog("Exception while sending a log message to the SmartSystems logger.\n" + exception1 + "\n" + exception1.Message, EventLogEntryType.Error);
+                writeEntryToLog("Exception while sending a log message to the SmartSystems logger.\n" + exp + "\n" + exp.Message, EventLogEntryType.Error);
             }
         }
         #endregion
@@ -1538,11 +1538,11 @@ namespace TrapService
 					    new EventWaitHandleAccessRule( new SecurityIdentifier(WellKnownSidType.LocalServiceSid, null),
 					    EventWaitHandleRights.FullControl, AccessControlType.Allow));
 
-                bool errCode;
+                bool createdNew;
                 // Manual reset and created unsignalled. If the named event already exists, it is
-                // opened and errCode is false. The Reset below then clears it in either case.
+                // opened and createdNew is false. The Reset below then clears it in either case.
                 eventWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset,
-						"Global\\IntermecIconInformationEvent", out errCode, eventSecurity);
+						"Global\\IntermecIconInformationEvent", out createdNew, eventSecurity);
 
                 // Holding the event reset while inventories reload tells waiters that component,
                 // tool and data file lists are being updated. Set marks them ready.
