@@ -382,11 +382,10 @@ namespace TrapService
 
                     try
                     {
-                        Object val2 = registryKey.GetValue(REGISTRY_VALUE_DEBUG_LEVEL);
                         // DebugLevel is read as a binary value and only its first byte is used. A
                         // missing or non-binary value fails the cast and the level falls back to
                         // 0.
-                        byte[] arrayByte = (byte[])val2;
+                        byte[] arrayByte = (byte[])registryKey.GetValue(REGISTRY_VALUE_DEBUG_LEVEL);
                         if (arrayByte.Length >= 1)
                         {
                             debugLevel = arrayByte[0];
@@ -516,7 +515,7 @@ namespace TrapService
                 docLogAsset.XmlResolver = null;
                 docLogAsset.LoadXml(eventData);
                 System.Text.StringBuilder sb = new StringBuilder();
-                System.Xml.XmlTextWriter xmlWriter = new XmlTextWriter(new System.IO.StringWriter(sb)); ;
+                System.Xml.XmlTextWriter xmlWriter = new XmlTextWriter(new System.IO.StringWriter(sb));
 
                 xmlWriter.Formatting = System.Xml.Formatting.Indented;
                 // One tab per nesting level keeps the event log entry readable.
@@ -563,7 +562,7 @@ namespace TrapService
                         {
                             string strEventString;
                             strEventString = node.InnerXml;
-                            string strEventName = node.Attributes["Name"].Value.ToString();
+                            string strEventName = node.Attributes["Name"].Value;
                             // An empty event string is dropped without logging.
                             if (strEventString != null && strEventString != String.Empty)
                                 processEventString(strEventName, strEventString);
@@ -659,7 +658,7 @@ namespace TrapService
                                     // The core name is not trimmed, unlike the client name. Any
                                     // spaces around it stay part of the name that is compared and
                                     // concatenated.
-                                    coreName = remainder.Substring(0, remainder.IndexOf(","));
+                                    coreName = remainder.Substring(0, index);
                                     remainder = remainder.Substring(index + 1);
                                     // check for event flag
                                     index = remainder.IndexOf(",");
@@ -700,13 +699,11 @@ namespace TrapService
                                             // parseAssetMessageAndUpdateDatabase, so the lookup
                                             // finds the record that the asset message stored.
                                             string queueName = clientName + coreName;
-                                            object objNetworkDevice = null;
-                                            INetworkDevice5 objNetworkDevice2 = null;
+                                            INetworkDevice5 objNetworkDevice = null;
                                             try
                                             {
-                                                objNetworkDevice = ComHelpers.CreateRemoteInstance(typeNetworkDevice.GUID, null);
-                                                objNetworkDevice2 = (INetworkDevice5)objNetworkDevice;
-                                                objNetworkDevice2.SetToDisconnectedByQueueName(queueName);
+                                                objNetworkDevice = (INetworkDevice5)ComHelpers.CreateRemoteInstance(typeNetworkDevice.GUID, null);
+                                                objNetworkDevice.SetToDisconnectedByQueueName(queueName);
                                             }
                                             catch (Exception exp)
                                             {
@@ -714,26 +711,21 @@ namespace TrapService
                                             }
                                             finally
                                             {
-                                                if (objNetworkDevice2 != null)
+                                                if (objNetworkDevice != null)
                                                 {
-                                                    ((IDisposable)objNetworkDevice2).Dispose();
+                                                    ((IDisposable)objNetworkDevice).Dispose();
                                                 }
-                                                objNetworkDevice = null;
-                                                objNetworkDevice2 = null;
                                             }
                                         }
                                         else if (event_flag.ToUpper() == "S" && coreName == masterQueueCore)        // only SS Consoles can be masters
                                         {
                                             // In this branch the client field is passed as a core
                                             // name.
-                                            String coreNameStr = clientName;
-                                            object objNetworkDevice = null;
-                                            INetworkDevice5 objNetworkDevice2 = null;
+                                            INetworkDevice5 objNetworkDevice = null;
                                             try
                                             {
-                                                objNetworkDevice = ComHelpers.CreateRemoteInstance(typeNetworkDevice.GUID, null);
-                                                objNetworkDevice2 = (INetworkDevice5)objNetworkDevice;
-                                                objNetworkDevice2.SetToDisconnectedByCoreName(coreNameStr);
+                                                objNetworkDevice = (INetworkDevice5)ComHelpers.CreateRemoteInstance(typeNetworkDevice.GUID, null);
+                                                objNetworkDevice.SetToDisconnectedByCoreName(clientName);
                                             }
                                             catch (Exception exp)
                                             {
@@ -741,12 +733,10 @@ namespace TrapService
                                             }
                                             finally
                                             {
-                                                if (objNetworkDevice2 != null)
+                                                if (objNetworkDevice != null)
                                                 {
-                                                    ((IDisposable)objNetworkDevice2).Dispose();
+                                                    ((IDisposable)objNetworkDevice).Dispose();
                                                 }
-                                                objNetworkDevice = null;
-                                                objNetworkDevice2 = null;
                                             }
                                         }
                                     }
@@ -791,12 +781,10 @@ namespace TrapService
         // returns the notifications registrator, creating it if necessary
         private IRegisterNotifications getNotificationsRegistratorObject()
         {
-            object objRegistrationNotifier = null;
             if (notificationsRegistrator == null)
             {
                 System.Type type = System.Type.GetTypeFromProgID("IntermecNotifications.RegisterNotificat", true);
-                objRegistrationNotifier = Activator.CreateInstance(type);
-                notificationsRegistrator = (IRegisterNotifications)objRegistrationNotifier;
+                notificationsRegistrator = (IRegisterNotifications)Activator.CreateInstance(type);
             }
             return notificationsRegistrator;
         }
@@ -866,11 +854,9 @@ namespace TrapService
                 string clientName = null;
                 string coreName = null;
                 INetworkDevice5 objNetworkDevice = null;
-                object objTemp = null;
                 try
                 {
-                    objTemp = ComHelpers.CreateRemoteInstance(typeNetworkDevice.GUID, null);
-                    objNetworkDevice = (INetworkDevice5)objTemp;
+                    objNetworkDevice = (INetworkDevice5)ComHelpers.CreateRemoteInstance(typeNetworkDevice.GUID, null);
 
                     // NetworkDevice splits the concatenated queue name into client and core. The
                     // split is not done locally.
@@ -890,8 +876,6 @@ namespace TrapService
                     {
                         ((IDisposable)objNetworkDevice).Dispose();
                     }
-                    objTemp = null;
-                    objNetworkDevice = null;
                 }
 
                 if (clientName == null)
@@ -942,11 +926,9 @@ namespace TrapService
                 string clientName = null;
                 string coreName = null;
                 INetworkDevice5 objNetworkDevice = null;
-                object objTemp = null;
                 try
             {
-                    objTemp = ComHelpers.CreateRemoteInstance(typeNetworkDevice.GUID, null);
-                    objNetworkDevice = (INetworkDevice5)objTemp;
+                    objNetworkDevice = (INetworkDevice5)ComHelpers.CreateRemoteInstance(typeNetworkDevice.GUID, null);
 
                     clientName = objNetworkDevice.GetClientNameFromQueueName(concatenatedQueueName);
                     coreName = objNetworkDevice.GetCoreNameFromQueueName(concatenatedQueueName);
@@ -962,8 +944,6 @@ namespace TrapService
                     {
                         ((IDisposable)objNetworkDevice).Dispose();
                     }
-                    objTemp = null;
-                    objNetworkDevice = null;
                 }
 
                 if (clientName == null)
@@ -1182,7 +1162,6 @@ namespace TrapService
                     Parser parser = new Parser();
                     parser.LoadFile(file);
                     refreshComponentXmlMessage = parser.GetXmlString();
-                    parser = null;
                 }
             }
             catch (Exception exp)
@@ -1308,16 +1287,14 @@ namespace TrapService
                 writeEntryToLog("Incompatible format of asset message: " + xmlMessage, EventLogEntryType.Warning);
                 return;
             }
-            object objNetworkDevice = null;
-            INetworkDevice5 objNetworkDevice2 = null;
+            INetworkDevice5 objNetworkDevice = null;
             try
             {
-                objNetworkDevice = ComHelpers.CreateRemoteInstance(typeNetworkDevice.GUID, "");
-                objNetworkDevice2 = (INetworkDevice5)objNetworkDevice;
+                objNetworkDevice = (INetworkDevice5)ComHelpers.CreateRemoteInstance(typeNetworkDevice.GUID, "");
 
                 // UniqueId goes to the database as ASCII bytes. Non-ASCII characters become '?'.
                 byte[] uidByteArray = System.Text.Encoding.ASCII.GetBytes(uniqueId);
-                objNetworkDevice2.CommitDeviceStatusByConcatenatedQueueName2(concatQueueName, type, family, model, uidByteArray, hardwareConfiguration, state,
+                objNetworkDevice.CommitDeviceStatusByConcatenatedQueueName2(concatQueueName, type, family, model, uidByteArray, hardwareConfiguration, state,
                     val, lastPolledTime, xmlMessage, coreNameLength, clientName, subsystemVersion, site, ipAddress,
                     sspbVersion, activeFirmware, serverVersion, queueName, core, null);
             }
@@ -1327,12 +1304,10 @@ namespace TrapService
             }
             finally
             {
-                if (objNetworkDevice2 != null)
+                if (objNetworkDevice != null)
                 {
-                    ((IDisposable)objNetworkDevice2).Dispose();
+                    ((IDisposable)objNetworkDevice).Dispose();
                 }
-                objNetworkDevice = null;
-                objNetworkDevice2 = null;
             }
         }
         #endregion
@@ -1344,14 +1319,12 @@ namespace TrapService
         /// </summary>
         private static void updateComponentInventory()
         {
-            object objTypeModels = null;
-            IKnownDeviceTypes objTypeModels2 = null;
+            IKnownDeviceTypes objTypeModels = null;
             try
             {             
                 System.Type type = Type.GetTypeFromProgID("IntermecNetworkInfoServer.OidToDeviceType", true);
-                objTypeModels = ComHelpers.CreateRemoteInstance(type.GUID, "");
-                objTypeModels2 = (IKnownDeviceTypes)objTypeModels;
-                objTypeModels2.UpdateKnownDevices();
+                objTypeModels = (IKnownDeviceTypes)ComHelpers.CreateRemoteInstance(type.GUID, "");
+                objTypeModels.UpdateKnownDevices();
             }
             catch (Exception exp)
             {
@@ -1359,12 +1332,10 @@ namespace TrapService
             }
             finally
             {
-                if (objTypeModels2 != null)
+                if (objTypeModels != null)
                 {
-                    ((IDisposable)objTypeModels2).Dispose();
+                    ((IDisposable)objTypeModels).Dispose();
                 }
-                objTypeModels = null;
-                objTypeModels2 = null;
             }
         }
 
@@ -1374,14 +1345,12 @@ namespace TrapService
         /// </summary>
         private static void updateToolInventory()
         {
-            object objTools = null;
-            IDeviceTypeSpecificTools objTools2 = null;
+            IDeviceTypeSpecificTools objTools = null;
             try
             {               
                 Type type = Type.GetTypeFromProgID("IntermecNetworkInfoServer.DeviceTypeSpecificTools", true);
-                objTools = ComHelpers.CreateRemoteInstance(type.GUID, "");
-                objTools2 = (IDeviceTypeSpecificTools)objTools;
-                objTools2.UpdateKnownTools();
+                objTools = (IDeviceTypeSpecificTools)ComHelpers.CreateRemoteInstance(type.GUID, "");
+                objTools.UpdateKnownTools();
             }
             catch (Exception exp)
             {
@@ -1389,12 +1358,10 @@ namespace TrapService
             }
             finally
             {
-                if (objTools2 != null)
+                if (objTools != null)
                 {
-                    ((IDisposable)objTools2).Dispose();
+                    ((IDisposable)objTools).Dispose();
                 }
-                objTools = null;
-                objTools2 = null;
             }
         }
 
@@ -1404,14 +1371,12 @@ namespace TrapService
         /// </summary>
         private static void updateDataFileInventory()
         {
-            object objDragItems = null;
-            IDragItems objDragItems2 = null;
+            IDragItems objDragItems = null;
             try
             {                
                 Type type = Type.GetTypeFromProgID("IntermecNetworkInfoServer.DragItems", true);
-                objDragItems = ComHelpers.CreateRemoteInstance(type.GUID, "");
-                objDragItems2 = (IDragItems)objDragItems;
-                objDragItems2.UpdateKnownDragItems();
+                objDragItems = (IDragItems)ComHelpers.CreateRemoteInstance(type.GUID, "");
+                objDragItems.UpdateKnownDragItems();
             }
             catch (Exception exp)
             {
@@ -1419,12 +1384,10 @@ namespace TrapService
             }
             finally
             {
-                if (objDragItems2 != null)
+                if (objDragItems != null)
                 {
-                    ((IDisposable)objDragItems2).Dispose();
+                    ((IDisposable)objDragItems).Dispose();
                 }
-                objDragItems = null;
-                objDragItems2 = null;
             }
         }
 
@@ -1433,14 +1396,12 @@ namespace TrapService
         /// </summary>
         private static void updateDiagnosticsTable()
         {
-            object objDiagItems = null;
-            IDiagnosticInfo objDiagItems2 = null;
+            IDiagnosticInfo objDiagItems = null;
             try
             {
                 Type type = Type.GetTypeFromProgID("IntermecNetworkInfoServer.DiagnosticInfo", true);
-                objDiagItems = ComHelpers.CreateRemoteInstance(type.GUID, "");
-                objDiagItems2 = (IDiagnosticInfo)objDiagItems;
-                objDiagItems2.UpdateKnownDiagnostics();
+                objDiagItems = (IDiagnosticInfo)ComHelpers.CreateRemoteInstance(type.GUID, "");
+                objDiagItems.UpdateKnownDiagnostics();
             }
             catch (Exception exp)
             {
@@ -1448,12 +1409,10 @@ namespace TrapService
             }
             finally
             {
-                if (objDiagItems2 != null)
+                if (objDiagItems != null)
                 {
-                    ((IDisposable)objDiagItems2).Dispose();
+                    ((IDisposable)objDiagItems).Dispose();
                 }
-                objDiagItems = null;
-                objDiagItems2 = null;
             }
         }
 
@@ -1639,13 +1598,11 @@ namespace TrapService
         /// </summary>
         private void setComponentsToDisconnected()
         {
-            object objNetworkDevice = null;
-            INetworkDevice5 objNetworkDevice2 = null;
+            INetworkDevice5 objNetworkDevice = null;
             try
             {
-                objNetworkDevice = ComHelpers.CreateRemoteInstance(typeNetworkDevice.GUID, null);
-                objNetworkDevice2 = (INetworkDevice5)objNetworkDevice;
-                objNetworkDevice2.SetAllDevicesToDisconnected();
+                objNetworkDevice = (INetworkDevice5)ComHelpers.CreateRemoteInstance(typeNetworkDevice.GUID, null);
+                objNetworkDevice.SetAllDevicesToDisconnected();
             }
             catch (Exception exp)
             {
@@ -1653,12 +1610,10 @@ namespace TrapService
             }
             finally
             {
-                if (objNetworkDevice2 != null)
+                if (objNetworkDevice != null)
                 {
-                    ((IDisposable)objNetworkDevice2).Dispose();
+                    ((IDisposable)objNetworkDevice).Dispose();
                 }
-                objNetworkDevice = null;
-                objNetworkDevice2 = null;
             }
         }
 
@@ -1761,14 +1716,12 @@ namespace TrapService
         /// <param name="licensesInAsset">The licenses currently in the asset message from the license server.</param>
         private void removeLicensesNotInAssetMessage(string[] licensesInAsset)
         {
-            object objLicense = null;
-            ILicenses objLicense2 = null;
+            ILicenses objLicense = null;
             try
             {             
                 Type type = Type.GetTypeFromProgID("IntermecNetworkInfoServer.Licenses", true);
-                objLicense = ComHelpers.CreateRemoteInstance(type.GUID, "");
-                objLicense2 = (ILicenses)objLicense;
-                objLicense2.RemoveLicensesNotInCurrentList(licensesInAsset);
+                objLicense = (ILicenses)ComHelpers.CreateRemoteInstance(type.GUID, "");
+                objLicense.RemoveLicensesNotInCurrentList(licensesInAsset);
             }
             catch (Exception exp)
             {
@@ -1776,12 +1729,10 @@ namespace TrapService
             }
             finally
             {
-                if (objLicense2 != null)
+                if (objLicense != null)
                 {
-                    ((IDisposable)objLicense2).Dispose();
+                    ((IDisposable)objLicense).Dispose();
                 }
-                objLicense = null;
-                objLicense2 = null;
             }
         }
 
@@ -1820,14 +1771,12 @@ namespace TrapService
         {
             // Opens a fresh Licenses COM instance for each license. A failure is logged and does
             // not stop the other licenses.
-            object objLicense = null;
-            ILicenses objLicense2 = null;
+            ILicenses objLicense = null;
             try
             {
                 Type type = Type.GetTypeFromProgID("IntermecNetworkInfoServer.Licenses", true);
-                objLicense = ComHelpers.CreateRemoteInstance(type.GUID, "");
-                objLicense2 = (ILicenses)objLicense;
-                objLicense2.UpdateLicense(feature, version, expiration, maintenance, total,
+                objLicense = (ILicenses)ComHelpers.CreateRemoteInstance(type.GUID, "");
+                objLicense.UpdateLicense(feature, version, expiration, maintenance, total,
                         available, hidden, description, status);
             }
             catch (Exception exp)
@@ -1836,12 +1785,10 @@ namespace TrapService
             }
             finally
             {
-                if (objLicense2 != null)
+                if (objLicense != null)
                 {
-                    ((IDisposable)objLicense2).Dispose();
+                    ((IDisposable)objLicense).Dispose();
                 }
-                objLicense = null;
-                objLicense2 = null;
             }
         }
         #endregion
